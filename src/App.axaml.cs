@@ -181,6 +181,15 @@ namespace ZalraTor
 
             menu.Add(new NativeMenuItemSeparator());
 
+            var languageItem = new NativeMenuItem { Header = trayLoc["TrayLanguage"], Menu = new NativeMenu() };
+            foreach (var (code, name) in new[] { ("en", "English"), ("ru", "Русский"), ("tr", "Türkçe"), ("tk", "Türkmen") })
+            {
+                var item = new NativeMenuItem { Header = name };
+                item.Click += (s, e) => ChangeLanguage(code);
+                languageItem.Menu.Add(item);
+            }
+            menu.Add(languageItem);
+
             var settingsItem = new NativeMenuItem { Header = trayLoc["TraySettings"] };
             settingsItem.Click += ShowSettings;
             menu.Add(settingsItem);

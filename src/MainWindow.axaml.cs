@@ -52,6 +52,8 @@ namespace ZalraTor
 
             Closing += OnWindowClosing;
 
+            Width = SettingsManager.Instance.WindowWidth;
+            Height = SettingsManager.Instance.WindowHeight;
             RestoreWindowPosition();
 
             // Track position changes
