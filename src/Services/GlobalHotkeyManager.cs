@@ -104,7 +104,7 @@ namespace ZalraTor.Services
                     if (NativeMethods.XCheckTypedWindowEvent(display, window, SelectionNotify, xEvent))
                     {
                         // XSelectionEvent.property is None when there is no selection.
-                        if (Marshal.ReadIntPtr(xEvent, 64) == IntPtr.Zero) return string.Empty;
+                        if (Marshal.ReadIntPtr(xEvent, 56) == IntPtr.Zero) return string.Empty;
 
                         NativeMethods.XGetWindowProperty(display, window, property, 0, 1 << 16, true, IntPtr.Zero,
                             out _, out _, out var itemCount, out _, out var data);

@@ -29,7 +29,7 @@ namespace ZalraTor.Services
             {
                 _currentCulture = value;
                 SettingsManager.Instance.InterfaceLanguage = value.Name;
-                foreach (var name in new[] { nameof(CurrentCulture), "Item[]", nameof(WindowTitle), nameof(SearchPlaceholder), nameof(SearchButton) })
+                foreach (var name in new[] { nameof(CurrentCulture), "Item", "Item[]", nameof(WindowTitle), nameof(SearchPlaceholder), nameof(SearchButton) })
                 {
                     PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
                 }
