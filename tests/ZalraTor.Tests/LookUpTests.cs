@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Headless.XUnit;
@@ -12,19 +11,19 @@ namespace ZalraTor.Tests
 {
     public class LookUpTests
     {
-        private static async Task<string[]> Search(MainWindow window, string text)
+        private static string[] Search(MainWindow window, string text)
         {
             window.FindControl<TextBox>("SearchBox")!.Text = text;
             window.FindControl<Button>("SearchButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            await TestApp.WaitFor(() => TestApp.Shown(window)[0] != LocalizationManager.Instance["Searching"]);
+            TestApp.WaitFor(() => TestApp.Shown(window)[0] != LocalizationManager.Instance["Searching"]);
             return TestApp.Shown(window);
         }
 
         [AvaloniaFact]
-        public async Task Search_shows_every_dictionarys_entries_and_a_new_pair_repeats_it()
+        public void Search_shows_every_dictionarys_entries_and_a_new_pair_repeats_it()
         {
             var window = TestApp.MainWindow;
-            var shown = await Search(window, "Book");
+            var shown = Search(window, "Book");
 
             Assert.Equal(new[] { "book", "📚 English-Turkmen General", "[noun]", "kitap", "see book in the wiki", "[verb]" }, shown.Take(6));
             Assert.Contains("📚 English-Turkmen Technical", shown);
@@ -35,29 +34,29 @@ namespace ZalraTor.Tests
 
             var target = window.FindControl<ComboBox>("TargetLanguageDropdown")!;
             target.SelectedIndex = 1;
-            await TestApp.WaitFor(() => TestApp.Shown(window).Contains("📚 English-Russian"));
+            TestApp.WaitFor(() => TestApp.Shown(window).Contains("📚 English-Russian"));
             Assert.Contains("книга", TestApp.Shown(window));
             Assert.Equal("ru", SettingsManager.Instance.TargetLanguageCode);
             target.SelectedIndex = 3;
-            await TestApp.WaitFor(() => TestApp.Shown(window).Contains("📚 English-Turkmen General"));
+            TestApp.WaitFor(() => TestApp.Shown(window).Contains("📚 English-Turkmen General"));
         }
 
         [AvaloniaFact]
-        public async Task Search_says_what_went_wrong()
+        public void Search_says_what_went_wrong()
         {
             var window = TestApp.MainWindow;
-            Assert.Equal(new[] { "Please enter a word." }, await Search(window, "?!"));
-            Assert.Equal(new[] { "No results for \"zzzq\"." }, await Search(window, "zz-zq"));
+            Assert.Equal(new[] { "Please enter a word." }, Search(window, "?!"));
+            Assert.Equal(new[] { "No results for \"zzzq\"." }, Search(window, "zz-zq"));
 
             SettingsManager.Instance.DictionaryApiUrl = "http://127.0.0.1:9/api/search";
-            Assert.Equal(new[] { "No connection to the dictionary server." }, await Search(window, "book"));
+            Assert.Equal(new[] { "No connection to the dictionary server." }, Search(window, "book"));
             SettingsManager.Instance.DictionaryApiUrl = TestApp.ServerUrl;
 
             var target = window.FindControl<ComboBox>("TargetLanguageDropdown")!;
             target.SelectedIndex = 0;
-            Assert.Equal(new[] { "Error: No dictionary for en-en" }, await Search(window, "book"));
+            Assert.Equal(new[] { "Error: No dictionary for en-en" }, Search(window, "book"));
             target.SelectedIndex = 3;
-            await TestApp.WaitFor(() => TestApp.Shown(window).Contains("📚 English-Turkmen General"));
+            TestApp.WaitFor(() => TestApp.Shown(window).Contains("📚 English-Turkmen General"));
         }
     }
 }

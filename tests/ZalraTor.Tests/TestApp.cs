@@ -1,9 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
-using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -12,11 +12,13 @@ using System.Linq;
 using Avalonia.Headless;
 using Avalonia.Threading;
 using Xunit;
+using Xunit.Abstractions;
 using ZalraTor.Services;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(ZalraTor.Tests.TestApp))]
 [assembly: Avalonia.Headless.AvaloniaTestIsolation(Avalonia.Headless.AvaloniaTestIsolationLevel.PerAssembly)]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("ZalraTor.Tests.ByName", "ZalraTor.Tests")]
 
 namespace ZalraTor.Tests
 {
@@ -41,19 +43,39 @@ namespace ZalraTor.Tests
             return builder;
         }
 
-        public static MainWindow MainWindow =>
-            (MainWindow)((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).MainWindow!;
+        private static bool _shown;
 
         /// <summary>
-        /// Clicks the item of App's tray menu, or of its Language submenu, whose header is given.
+        /// App's main window, shown once as the desktop lifetime's start shows it.
         /// </summary>
-        public static void ClickTray(string header)
+        public static MainWindow MainWindow
+        {
+            get
+            {
+                if (!_shown)
+                {
+                    _shown = true;
+                    Lifetime.MainWindow!.Show();
+                }
+                return (MainWindow)Lifetime.MainWindow!;
+            }
+        }
+
+        public static IClassicDesktopStyleApplicationLifetime Lifetime =>
+            (IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
+
+        /// <summary>
+        /// The items of App's tray menu, then those of its Language submenu.
+        /// </summary>
+        public static NativeMenuItem[] TrayItems()
         {
             var trayIcon = (TrayIcon)typeof(App).GetField("_trayIcon", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Application.Current)!;
-            var items = trayIcon.Menu!.Items.OfType<NativeMenuItem>();
-            var item = items.Concat(items.SelectMany(i => i.Menu?.Items.OfType<NativeMenuItem>() ?? [])).First(i => i.Header == header);
-            ((INativeMenuItemExporterEventsImplBridge)item).RaiseClicked();
+            var items = trayIcon.Menu!.Items.OfType<NativeMenuItem>().Where(i => i is not NativeMenuItemSeparator).ToArray();
+            return items.Concat(items.SelectMany(i => i.Menu?.Items.OfType<NativeMenuItem>() ?? [])).ToArray();
         }
+
+        public static void ClickTray(string header) =>
+            ((INativeMenuItemExporterEventsImplBridge)TrayItems().First(i => i.Header == header)).RaiseClicked();
 
         /// <summary>
         /// The texts that the look-up window shows, links included.
@@ -66,14 +88,23 @@ namespace ZalraTor.Tests
         /// </summary>
         public static void Sh(string command) => Process.Start("bash", new[] { "-c", command }).WaitForExit();
 
-        public static async Task WaitFor(Func<bool> condition)
+        public static void WaitFor(Func<bool> condition)
         {
             for (int i = 0; i < 100 && !condition(); i++)
             {
                 Dispatcher.UIThread.RunJobs();
-                await Task.Delay(50);
+                Thread.Sleep(50);
             }
             Assert.True(condition());
         }
+    }
+
+    /// <summary>
+    /// Runs the test classes in the order of their names, so that ZExitTests, which ends the App, runs last.
+    /// </summary>
+    public class ByName : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
+            collections.OrderBy(c => c.DisplayName);
     }
 }
