@@ -153,6 +153,9 @@ namespace ZalraTor
             }
 
 
+            // Registered with the app, so the desktop lifetime removes it from the tray at Exit.
+            TrayIcon.SetIcons(this, new TrayIcons { _trayIcon });
+
             // This has to run after _trayIcon is assigned, because UpdateTrayMenu returns without
             // doing anything while the icon is null.
             UpdateTrayMenu();
