@@ -30,12 +30,15 @@ namespace ZalraTor.Tests
             var window = TestApp.MainWindow;
             var raised = new System.Collections.Generic.List<string?>();
             LocalizationManager.Instance.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
+            TestApp.ClickTray("Settings");
+            var settings = TestApp.Lifetime.Windows.OfType<SettingsWindow>().Last();
             TestApp.ClickTray("Русский");
             try
             {
                 Assert.Contains("Item[]", raised);
                 Assert.Contains("CurrentCulture", raised);
-                Assert.Equal(("Словарь ZalraTor", "Найти"), (window.Title, window.FindControl<Button>("SearchButton")!.Content));
+                Assert.Equal(("Словарь ZalraTor", "Найти", "Настройки"), (window.Title, window.FindControl<Button>("SearchButton")!.Content, settings.Title));
+                settings.Close();
                 Assert.Equal("ru", SettingsManager.Load().InterfaceLanguage);
 
                 TestApp.ClickTray("О программе");
