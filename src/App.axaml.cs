@@ -130,8 +130,9 @@ namespace ZalraTor
             {
                 var iconUri = new System.Uri("avares://ZalraTor/Assets/favicon.ico");
                 // Both opening the asset and building the icon are inside the try block. If either
-                // throws, the tray is still created, just without an icon.
-                var iconStream = Avalonia.Platform.AssetLoader.Open(iconUri);
+                // throws, the tray is still created, just without an icon. The icon reads the
+                // stream at once, so it is disposed when the block ends, either way.
+                using var iconStream = Avalonia.Platform.AssetLoader.Open(iconUri);
 
                 _trayIcon = new TrayIcon
                 {
@@ -243,7 +244,7 @@ namespace ZalraTor
         {
             // Create custom about window with localized text and favicon
             var iconUri = new System.Uri("avares://ZalraTor/Assets/favicon.ico");
-            var iconStream = Avalonia.Platform.AssetLoader.Open(iconUri);
+            using var iconStream = Avalonia.Platform.AssetLoader.Open(iconUri);
 
             // Every call builds a new window, so choosing About twice shows two windows.
             var aboutWindow = new Window

@@ -41,6 +41,11 @@ namespace ZalraTor
         private DictionaryApiService _apiService = null!;
 
         private int _baseFontSize = 15;
+
+        /// <summary>
+        /// Counts the searches started, so that only the newest one shows its outcome.
+        /// </summary>
+        private int _searchCount;
         public MainWindow()
         {
             InitializeComponent();
@@ -213,6 +218,7 @@ namespace ZalraTor
         
         private async Task PerformSearchAsync(string word)
         {
+            int searchNumber = ++_searchCount;
             if (string.IsNullOrWhiteSpace(word))
             {
                 DisplayMessage(LocalizationManager.Instance["PleaseEnterWord"]);
@@ -242,6 +248,8 @@ namespace ZalraTor
             try
             {
                 var result = await _apiService.SearchWordAsync(word, sourceCode, targetCode);
+                // A newer search has started since, so this older outcome is dropped.
+                if (searchNumber != _searchCount) return;
                 
                 // A null result is shown as a connection problem. A nonzero ErrorCode is shown
                 // before the Data check, so a failed response is never reported as "no results".
@@ -268,6 +276,7 @@ namespace ZalraTor
             }
             catch (Exception ex)
             {
+                if (searchNumber != _searchCount) return;
                 DisplayMessage(LocalizationManager.Instance["Error"] + ": " + ex.Message);
                 Console.WriteLine($"Search error: {ex}");
             }
