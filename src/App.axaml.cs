@@ -6,7 +6,6 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using ZalraTor.Services;
 using System.Globalization;
-using ZalraTor;
 
 
 

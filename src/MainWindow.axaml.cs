@@ -6,7 +6,6 @@ using System;
 using System.ComponentModel;
 using ZalraTor.Services;
 using ZalraTor.Models;
-using ZalraTor;
 using System.Collections.Generic;
 using Avalonia.Platform.Storage;
 using System.Linq;
