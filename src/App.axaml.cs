@@ -161,7 +161,7 @@ namespace ZalraTor
             UpdateTrayMenu();
 
             // Clicking the icon does the same thing as the Show menu item.
-            _trayIcon.Clicked += (s, e) => ShowWindow(s, e);
+            _trayIcon.Clicked += ShowWindow;
 
             Console.WriteLine("✓ Tray icon created");
         }
